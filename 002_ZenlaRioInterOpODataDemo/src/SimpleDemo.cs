@@ -6,7 +6,7 @@ using System.Data.Common;
 using System.Diagnostics;
 
 using ZenlaRio.InterOp.Base;
-using ZenlaRio.InterOp.Session;
+using ZenlaRio.DB;
 
 
 namespace ZenlaRio.InterOp.OData.Demo {

@@ -7,6 +7,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.Versioning;
+using ZenlaRio.Tools;
 
 namespace ZenlaRio.ADOProvider
 {

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace ZenlaRio.ADOProvider
 {
-    public class NxDLLDB : NxDbBaseAccess
+    public class NxDLLDB64 : NxDbBaseAccess
     {
         private IntPtr pDll;
 
@@ -87,7 +87,7 @@ namespace ZenlaRio.ADOProvider
         [MarshalAs(UnmanagedType.BStr)]string aConnectString,
             [MarshalAs(UnmanagedType.I8)] out long ConnectionID);
 
-        public NxDLLDB()
+        public NxDLLDB64()
         {
             pDll = NativeMethods.LoadLibrary("AdoServerConnectorV3.dll");
 
@@ -116,7 +116,7 @@ namespace ZenlaRio.ADOProvider
             _CreateConnection = (__CreateConnection)Marshal.GetDelegateForFunctionPointer(pCreateConnection, typeof(__CreateConnection)); 
         }
 
-        ~NxDLLDB()
+        ~NxDLLDB64()
         {
             // The finalizer releases the module handle. The extern declarations share the same
             // library name, so the loader's reference count for the module drops here as well.
@@ -145,13 +145,13 @@ namespace ZenlaRio.ADOProvider
             throw new Exception("NxDbBaseAccess: 'GetDBEngines' call not supported in this mode (Method: GetRecords)");
         }
 
-        public override Int64 CreateConnection(string aConnectString)
+        public override Int64 CreateConnection(NxDbConnectionStringBuilder aConnectParams)
         {
             try
             {
                 long connId = 0;
 
-                int result = _CreateConnection(aConnectString, out connId);
+                int result = _CreateConnection(aConnectParams.CommaText(), out connId);
 
                 // A negative result is folded into the returned id by negating it. A caller checks
                 // the sign of the id to tell failure from success.

@@ -12,6 +12,7 @@ using System.Drawing.Design;
 using System.Drawing.Text;
 using System.Xml.XPath;
 using System.Globalization;
+using ZenlaRio.Tools;
 
 namespace ZenlaRio.ADOProvider
 {

@@ -33,4 +33,15 @@ namespace ZenlaRio.ADOProvider
         long GetLastError([In] long aConnectionID, [Out] out string error);
         long GetRecordsBatch([In] long aStatementID, bool IncludeBlobs, ref int BufSize, out IntPtr adata, out IntPtr aclass);
     }
+
+    /// <summary>
+    /// The provider's own view of the server engine: the GUID and slot order of the server link's
+    /// InxServerEngine, with GetADOInterface handing out _INxADOInterfaceDB.
+    /// </summary>
+    [Guid("090A8646-79F1-4B8B-8F93-6114F3EEEAD8"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface _InxServerEngine
+    {
+        int GetSession(string aUserName, string aPassWord, int aTimeOut, out object session);
+        int GetADOInterface(out _INxADOInterfaceDB session);
+    }
 }

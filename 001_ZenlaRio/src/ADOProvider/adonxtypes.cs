@@ -57,4 +57,34 @@ namespace ZenlaRio.ADOProvider
 
     public delegate void NxRowUpdatingEventHandler(object sender, NxRowUpdatingEventArgs e);
 
+    public class NxRowUpdatedEventArgs : System.Data.Common.RowUpdatedEventArgs
+    {
+        public NxRowUpdatedEventArgs(System.Data.DataRow row, System.Data.IDbCommand command, System.Data.StatementType statementType, System.Data.Common.DataTableMapping tableMapping)
+            : base(row, command, statementType, tableMapping) { }
+    }
+
+    public class NxRowUpdatingEventArgs : System.Data.Common.RowUpdatingEventArgs
+    {
+        public NxRowUpdatingEventArgs(System.Data.DataRow row, System.Data.IDbCommand command, System.Data.StatementType statementType, System.Data.Common.DataTableMapping tableMapping)
+            : base(row, command, statementType, tableMapping) { }
+    }
+
+    /// <summary>
+    /// A value converted for the server: its bytes and their count.
+    /// </summary>
+    public struct ConversionResult
+    {
+        public byte[] Value;
+        public int Length;
+    }
+
+    /// <summary>
+    /// Field types of the older, BDE-style type system.
+    /// </summary>
+    public enum NxBdeDataTypes
+    {
+        ftUnknown, ftString, ftSmallint, ftInteger, ftWord, ftBoolean, ftFloat, ftCurrency, ftBCD,
+        ftDate, ftTime, ftDateTime, ftBytes, ftVarBytes, ftAutoInc, ftBlob, ftBIGINT, ftGuid
+    }
+
 }

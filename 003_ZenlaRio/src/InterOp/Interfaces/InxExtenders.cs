@@ -111,6 +111,16 @@ namespace ZenlaRio.InterOp.Interfaces
 		InxExtendableServerObject Object();
 	}
 
+	/// <summary>
+	/// The server object (cursor, database or session) that an InxExtendedObject stands for; its
+	/// Type() tells which of the engine interfaces it answers.
+	/// </summary>
+	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+	[Guid("5E1C7A2B-4D38-4F0A-9B6E-3C2D8A41F7E5")]
+	public interface InxExtendableServerObject
+	{
+	}
+
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	[Guid("78BD3D57-3DF8-4118-974A-0F713CE7DA31")]
 	public interface InxBaseExtender 
