@@ -331,7 +331,7 @@ namespace ZenlaRio.ADOProvider
 		{
 			get
 			{
-                string returnval = null;
+                string returnval = m_sCmdText;
 				// Null or empty text throws before any rewriting.
 				if(((m_sCmdText == null) || (m_sCmdText == string.Empty)))
 					throw new System.Exception("No command text specified");
@@ -400,7 +400,8 @@ namespace ZenlaRio.ADOProvider
 
 							 
 				}
-                // Reached only for TableDirect, which returns null here.
+                // Reached only for TableDirect: the table name, which ProcessParams wraps in a
+                // select.
                 return returnval;
 			}
 		}
@@ -477,7 +478,7 @@ namespace ZenlaRio.ADOProvider
 				{
 					 parameterValues[i] = NxTypeConverter.ConvertDotNetValue(param.Value,param.DbType,objCulture,false);
 				}
-				m_connection.NxDatasetProxy.SetParameter(anxStatementID,param.ParameterName,(byte)param.DbType,((ConversionResult) parameterValues[i]).Length,((ConversionResult) parameterValues[i]).Value,param.Value==null);
+				m_connection.NxDatasetProxy.SetParameter(anxStatementID,param.ParameterName,(byte)param.DbType,((ConversionResult) parameterValues[i]).Length,((ConversionResult) parameterValues[i]).Value,param.Value==null || param.Value==System.DBNull.Value);
 
 				// Each parameter replaces the first remaining '?' in order. For example, "select *
 				// from t where a=? and b=?" with parameters x and y becomes "... a=:x and b=:y". A

@@ -523,6 +523,7 @@ namespace ZenlaRio.ADOProvider
 				// The next block is requested with the same buffer size and blob flag as the
 				// first, and its first record becomes current.
 				fProxy.ReadNextJunk(this.nxStatementID, this.fBufSize, out lBuffer, fIncludesBlobs);
+				fRecNo++;
 
 				// Scan the stream
 				int version = StreamVersion;

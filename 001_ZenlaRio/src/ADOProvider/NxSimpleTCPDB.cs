@@ -301,7 +301,7 @@ namespace ZenlaRio.ADOProvider
         }
         public override long CreateConnection(NxDbConnectionStringBuilder aConnectParams)
         {
-            fServer = aConnectParams.Server;
+            fServer = (string)aConnectParams["Server"];
             fPort = aConnectParams.Port;
             return DoAction("CreateConnection", aConnectParams.ConnectionString);
         }
