@@ -487,12 +487,11 @@ namespace ZenlaRio.ADOProvider
         {
             try
             {
-                // 512 KiB buffer. The whole buffer is decoded, so unused zero bytes become
-                // trailing NUL chars in aValue.
+                // 512 KiB buffer; BufSize comes back as the length of the message.
                 int BufSize = 512 * 1024;
                 Byte[] buffer = new Byte[BufSize];
                 _GetLastError(aConnectionID, buffer, ref BufSize);
-                aValue = System.Text.Encoding.UTF8.GetString(buffer);
+                aValue = System.Text.Encoding.UTF8.GetString(buffer, 0, BufSize);
                 return 0;
             }
             catch (System.Exception e)

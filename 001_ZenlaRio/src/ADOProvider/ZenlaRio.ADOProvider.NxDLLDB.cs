@@ -214,15 +214,13 @@ namespace ZenlaRio.ADOProvider
         {
             try
             {
-                // The buffer holds 524288 bytes (512 KiB). BufSize is passed by ref, but the whole
-                // array is decoded afterwards regardless of the length written back.
+                // The buffer holds 524288 bytes (512 KiB). BufSize is passed by ref and comes back
+                // as the length of the message, which is all that is decoded.
                 Int32 BufSize = 524288;
                 byte[] NExLastException = new byte[BufSize];
 
                 Int64 Result = _GetLastError(aConnectionID, NExLastException, ref BufSize);
-                // The full buffer is decoded, so unused zero bytes after the message come through
-                // as '\0' characters at the end of aValue.
-                aValue = Encoding.UTF8.GetString(NExLastException);
+                aValue = Encoding.UTF8.GetString(NExLastException, 0, BufSize);
 
                 return 0;
             }
@@ -277,6 +275,9 @@ namespace ZenlaRio.ADOProvider
             // The native call sits outside the try block, so the native buffers are freed only
             // once it has returned. BufSize comes back as the number of bytes to copy from pValue.
             Result = _ExecuteStatementBatch(aStatementID, aCMD, _IncludeBlobs, ref BufSize, out pValue, out pClass);
+            // A failed call hands back no memory: nothing to copy or free, and nxCheck reports it.
+            Buffer = null;
+            if (Result == 0)
             try
             {
                 // The result buffer is copied into managed memory before the finally block
@@ -301,6 +302,8 @@ namespace ZenlaRio.ADOProvider
             // BufSize is passed by ref and updated by the connector. That updated value sets the
             // length of the copy and of the returned array.
             Int32 Result = _GetRecordsBatch(aStatementID, IncludeBlobs, ref BufSize, out pValue, out pClass);
+            Buffer = null;
+            if (Result == 0)
             try
             {
                 Buffer = new byte[BufSize];
