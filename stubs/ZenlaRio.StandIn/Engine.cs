@@ -40,6 +40,11 @@ namespace ZenlaRio.StandIn
 			Directory.CreateDirectory(fDataDir);
 		}
 
+		public string DataDir
+		{
+			get { return fDataDir; }
+		}
+
 		/// <summary>
 		/// The database aliases: the SQLite files in the data folder.
 		/// </summary>

@@ -141,7 +141,7 @@ namespace ZenlaRio.ADOProvider
         public override long CloseConnection(long aConnectionID)
         {
             D("CloseConnection: ID=" + aConnectionID.ToString());
-            return _NxInterfaceDB.OpenConnection(aConnectionID);
+            return _NxInterfaceDB.CloseConnection(aConnectionID);
         }
 
         public override long SetParam(long aStatementID, Byte[] ParameterName, Byte ParameterType, int aLength, Byte[] aData, Boolean IsNull)
@@ -274,6 +274,10 @@ namespace ZenlaRio.ADOProvider
             // pointers. BufSize comes back as the byte count at pdata.
             long ret = _ExecuteStatementEx(aStatementID, aCMD, IncludeBlobs, ref BufSize, out pdata, out pclass);
 
+            // A failed call hands back no memory, so there is nothing to copy; nxCheck reports it.
+            Buffer = null;
+            if (ret < 0)
+                return ret;
             Buffer = new byte[BufSize];
             D("Buffer size: " + Buffer.Length.ToString());
             // Copies the unmanaged result into a managed array. This path frees neither pdata nor
