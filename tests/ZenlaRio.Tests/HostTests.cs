@@ -177,10 +177,7 @@ namespace ZenlaRio.Tests
 		[Fact]
 		public void ODataSampleOpensItsHostOnce()
 		{
-			System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			int port = StandInFixture.FreePort();
 			Host host = new Host(fHost.Host.DataDir);
 			SimpleDemo demo = (SimpleDemo)host.Load(typeof(SimpleDemo).Assembly.Location, typeof(SimpleDemo).FullName, "Port=" + port);
 			try

@@ -27,11 +27,7 @@ namespace ZenlaRio.Tests
 			Assert.Equal(ConnectionState.Closed, c.State);
 			Assert.Throws<InvalidOperationException>(() => new NxCommand("select 1", c).ExecuteScalar());
 
-			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-			listener.Start();
-			int freePort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			NxConnection unreachable = new NxConnection("Port=" + freePort + ";Database=conn");
+			NxConnection unreachable = new NxConnection("Port=" + StandInFixture.FreePort() + ";Database=conn");
 			Exception e = Assert.Throws<Exception>(() => unreachable.Open());
 			Assert.Contains("connect", e.Message);
 			Assert.Equal(ConnectionState.Closed, unreachable.State);
@@ -64,6 +60,11 @@ namespace ZenlaRio.Tests
 			StandInFixture.Exec(c, "INSERT INTO v (s) VALUES (NULL)");
 
 			NxCommand cmd = new NxCommand("select * from v order by i desc", c);
+			using (DbDataReader schema = cmd.ExecuteReader(CommandBehavior.SchemaOnly))
+			{
+				Assert.Equal(12, schema.FieldCount);
+				Assert.False(schema.Read());
+			}
 			DbDataReader r = cmd.ExecuteReader(CommandBehavior.CloseConnection);
 			Assert.Equal(12, r.FieldCount);
 			Assert.Equal("ts", r.GetName(8));

@@ -23,7 +23,7 @@ namespace ZenlaRio.Tests
 
 		public string ConnectionString(string aDatabase, string anExtra = "")
 		{
-			return "Server=127.0.0.1;Port=" + Server.Port + ";Database=" + aDatabase + ";" + anExtra;
+			return "Port=" + Server.Port + ";Database=" + aDatabase + ";" + anExtra;
 		}
 
 		public NxConnection Open(string aDatabase, string anExtra = "")
@@ -31,6 +31,18 @@ namespace ZenlaRio.Tests
 			NxConnection c = new NxConnection(ConnectionString(aDatabase, anExtra));
 			c.Open();
 			return c;
+		}
+
+		/// <summary>
+		/// A loopback port that nothing listens on.
+		/// </summary>
+		public static int FreePort()
+		{
+			System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			return port;
 		}
 
 		public static int Exec(NxConnection c, string aSql, params object[] someValues)
