@@ -236,22 +236,24 @@ namespace ZenlaRio.StandIn
 			}
 		}
 
-		private Connection Conn(long aCid)
+		private Connection Conn(long aCid) { return Find(fConnections, aCid, "connection"); }
+		private Statement Stmt(long aSid) { return Find(fStatements, aSid, "statement"); }
+
+		private T Find<T>(Dictionary<long, T> aTable, long anId, string aWhat)
 		{
-			Connection c;
+			T found;
 			lock (this)
-				if (fConnections.TryGetValue(aCid, out c))
-					return c;
-			throw new Exception("Unknown connection " + aCid);
+				if (aTable.TryGetValue(anId, out found))
+					return found;
+			throw new Exception("Unknown " + aWhat + " " + anId);
 		}
 
-		private Statement Stmt(long aSid)
+		/// <summary>
+		/// A table name as an SQL identifier.
+		/// </summary>
+		public static string Quoted(string aTable)
 		{
-			Statement s;
-			lock (this)
-				if (fStatements.TryGetValue(aSid, out s))
-					return s;
-			throw new Exception("Unknown statement " + aSid);
+			return "\"" + aTable.Replace("\"", "\"\"") + "\"";
 		}
 
 		private static SqliteConnection Db(Connection c)

@@ -156,7 +156,7 @@ namespace ZenlaRio.StandIn
 			string table = Tables().FirstOrDefault(t => string.Equals(t, aTableName, StringComparison.OrdinalIgnoreCase));
 			if (table == null)
 				return Fail("Unknown table: " + aTableName);
-			string quoted = "\"" + table.Replace("\"", "\"\"") + "\"";
+			string quoted = Engine.Quoted(table);
 			bool[] required = fHost.Select(Db, "PRAGMA table_info(" + quoted + ")").Rows.Select(r => Convert.ToInt64(r[3]) != 0).ToArray();
 			iCursor = new CursorObject(fHost, table, fHost.Select(Db, "SELECT * FROM " + quoted), required);
 			return 0;

@@ -116,7 +116,7 @@ namespace ZenlaRio.StandIn
 
 			foreach (IGrouping<string, UpdateEventArgs> table in changes.GroupBy(c => c.Table))
 			{
-				string quoted = "\"" + table.Key.Replace("\"", "\"\"") + "\"";
+				string quoted = Quoted(table.Key);
 				CursorObject cursor = new CursorObject(this, table.Key, base.Query(aDb, "SELECT * FROM " + quoted, NoParams, true), null);
 				if (cursor.Listeners.Count == 0)
 					continue;
