@@ -4,6 +4,7 @@ using System.Data.Common;
 using System.Linq;
 using Xunit;
 using ZenlaRio.ADOProvider;
+using ZenlaRio.InterOp.Base;
 
 namespace ZenlaRio.Tests
 {
@@ -31,6 +32,22 @@ namespace ZenlaRio.Tests
 			Exception e = Assert.Throws<Exception>(() => unreachable.Open());
 			Assert.Contains("connect", e.Message);
 			Assert.Equal(ConnectionState.Closed, unreachable.State);
+		}
+
+		[Fact]
+		public void InterfaceIfAvailableFallsBackToTcpWithoutEngine()
+		{
+			InterOp.Interfaces.InxServerEngine engine = StaticServerEngine.ServerEngine;
+			StaticServerEngine.ServerEngine = null;
+			try
+			{
+				using (NxConnection c = fServer.Open("fallback", "UseInterfaceIfAvailable=true"))
+					Assert.Equal(42L, Convert.ToInt64(new NxCommand("select 6*7", c).ExecuteScalar()));
+			}
+			finally
+			{
+				StaticServerEngine.ServerEngine = engine;
+			}
 		}
 
 		[Fact]

@@ -28,13 +28,15 @@ namespace ZenlaRio.ADOProvider
         }
 
         /// <summary>
-        /// Assumes the server link assembly is loaded and its static field set; otherwise the cast
-        /// yields null and the call throws.
+        /// False when the server link assembly is not loaded or no engine is set in its static
+        /// field, so that the caller falls back to another layer.
         /// </summary>
         public static bool HaveGlobalInterface()
         {
             _INxADOInterfaceDB ii;
             _InxServerEngine a = (_InxServerEngine)FindGlobalStaticVar("ZenlaRio.InterOp.ServerLink", "ZenlaRio.InterOp.Base.StaticServerEngine", "ServerEngine");
+            if (a == null)
+                return false;
             a.GetADOInterface(out ii);
 
             return ii != null;
