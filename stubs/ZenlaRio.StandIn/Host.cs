@@ -97,12 +97,12 @@ namespace ZenlaRio.StandIn
 				if (aSchemaOnly || fExtenders.Count == 0)
 					return base.Query(aDb, aSql, aParams, aSchemaOnly);
 
-			Match target = Regex.Match(aSql, @"^\s*(?:UPDATE(?:\s+OR\s+\w+)?|DELETE\s+FROM)\s+(""[^""]+""|[\w]+)", RegexOptions.IgnoreCase);
+			Match target = Regex.Match(aSql, @"^\s*(?:UPDATE(?:\s+OR\s+\w+)?|(?<delete>DELETE)\s+FROM)\s+(""[^""]+""|[\w]+)", RegexOptions.IgnoreCase);
 			Dictionary<long, object[]> before = target.Success
 				? Select(aDb, "SELECT rowid, * FROM " + target.Groups[1].Value).Rows.ToDictionary(r => (long)r[0], r => r.Skip(1).ToArray())
 				: new Dictionary<long, object[]>();
-			List<UpdateEventArgs> changes = new List<UpdateEventArgs>();
-			SQLiteUpdateEventHandler collect = (sender, e) => changes.Add(e);
+			List<(string Table, UpdateEventType Event, long RowId)> changes = new List<(string Table, UpdateEventType Event, long RowId)>();
+			SQLiteUpdateEventHandler collect = (sender, e) => changes.Add((e.Table, e.Event, e.RowId));
 			aDb.Update += collect;
 			ResultSet result;
 			try
@@ -113,14 +113,21 @@ namespace ZenlaRio.StandIn
 			{
 				aDb.Update -= collect;
 			}
+			// SQLite empties a table for a DELETE without WHERE and calls no update hook: the rows
+			// read before that are gone now are the deleted ones.
+			if (target.Groups["delete"].Success && changes.Count == 0)
+			{
+				HashSet<long> kept = new HashSet<long>(Select(aDb, "SELECT rowid FROM " + target.Groups[1].Value).Rows.Select(r => (long)r[0]));
+				changes.AddRange(before.Keys.Where(k => !kept.Contains(k)).Select(k => (target.Groups[1].Value.Trim('"'), UpdateEventType.Delete, k)));
+			}
 
-			foreach (IGrouping<string, UpdateEventArgs> table in changes.GroupBy(c => c.Table))
+			foreach (IGrouping<string, (string Table, UpdateEventType Event, long RowId)> table in changes.GroupBy(c => c.Table))
 			{
 				string quoted = Quoted(table.Key);
 				CursorObject cursor = new CursorObject(this, table.Key, base.Query(aDb, "SELECT * FROM " + quoted, NoParams, true), null);
 				if (cursor.Listeners.Count == 0)
 					continue;
-				foreach (UpdateEventArgs change in table)
+				foreach ((string Table, UpdateEventType Event, long RowId) change in table)
 				{
 					object[] old;
 					if (!before.TryGetValue(change.RowId, out old))

@@ -137,6 +137,8 @@ namespace ZenlaRio.Tests
 				StandInFixture.Exec(c, "INSERT INTO ev VALUES (2, NULL)");
 				StandInFixture.Exec(c, "UPDATE ev SET name = 'b' WHERE id = 1");
 				StandInFixture.Exec(c, "DELETE FROM ev WHERE id = 2");
+				StandInFixture.Exec(c, "DELETE FROM ev");
+				StandInFixture.Exec(c, "INSERT INTO ev VALUES (3, 'c')");
 				StandInFixture.Exec(c, "UPDATE quiet SET id = 2");
 			}
 			new ServerEngine(StaticServerEngine.ServerEngine).GetSession("", "", 0).GetDatabase("events", true, false, 0).GetTable("ev", "", true, false, 0).AsDataTable(0, 0);
@@ -147,7 +149,9 @@ namespace ZenlaRio.Tests
 				"old id = 1; name = a; ",
 				"modify id = 1; name = b; ",
 				"delete id = 2; name = ; ",
-				"get id = 1; name = b; ",
+				"delete id = 1; name = b; ",
+				"insert id = 3; name = c; ",
+				"get id = 3; name = c; ",
 			}, fHost.Extender.Heard);
 		}
 
