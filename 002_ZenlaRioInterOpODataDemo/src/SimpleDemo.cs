@@ -45,7 +45,14 @@ namespace ZenlaRio.InterOp.OData.Demo {
             Uri[] uri = { new Uri(url) };
             var serviceType = typeof(CustomerDataService);
             host = new DataServiceHost(serviceType, uri);
-            host.Open();
+            try {
+                host.Open();
+            } catch {
+                // A host that did not open is dropped, so a later Start tries again.
+                host.Abort();
+                host = null;
+                throw;
+            }
 
             return 0;
         }

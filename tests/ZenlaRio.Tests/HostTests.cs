@@ -45,6 +45,16 @@ namespace ZenlaRio.Tests
 		public override int RecordGet(InxEventRecordGet aData) { return Hear("get", aData.Cursor(), aData.NewData()); }
 	}
 
+	/// <summary>
+	/// An engine that refuses every session, as one does for a wrong password.
+	/// </summary>
+	public class RefusingEngine : InxServerEngine, InxErrorInt
+	{
+		public int GetSession(string aUserName, string aPassWord, int aTimeOut, out InxSession session) { session = null; return 1; }
+		public int GetADOInterface(out INxADOInterfaceDB session) { session = null; return 1; }
+		public string LastError() { return "wrong password"; }
+	}
+
 	public class HostFixture : IDisposable
 	{
 		public readonly Host Host = new Host(Path.Combine(Path.GetTempPath(), "zenlario-host-" + Guid.NewGuid().ToString("N")));
@@ -119,6 +129,7 @@ namespace ZenlaRio.Tests
 			Assert.Equal("nxtNullString", fields.Rows[1]["Type"]);
 			Assert.Equal("2", db.ExecuteQuery("SELECT count(*) FROM colors WHERE name IS NOT NULL", 0).AsDataTable(0, 0).Rows[0][0]);
 
+			Assert.Equal("Error: wrong password", Assert.Throws<Exception>(() => new ServerEngine(new RefusingEngine()).GetSession("", "x", 0)).Message);
 			Assert.Equal("Error: Unknown alias: nowhere", Assert.Throws<Exception>(() => session.GetDatabase("nowhere", true, false, 0)).Message);
 			Assert.Equal("Error: Unknown table: shapes", Assert.Throws<Exception>(() => db.GetTable("shapes", "", true, false, 0)).Message);
 			Assert.Contains("no such table", Assert.Throws<Exception>(() => db.ExecuteQuery("SELECT * FROM shapes", 0)).Message);
@@ -196,6 +207,15 @@ namespace ZenlaRio.Tests
 			}
 			Assert.Equal(-1, demo.Stop(0));
 			Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("localhost", port));
+
+			// A port in use fails the start; once it is free, the next start opens the host.
+			System.Net.Sockets.TcpListener taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+			taken.Start();
+			demo.Setup(null, fHost.Host.ServerEngine, "Port=" + port);
+			Assert.ThrowsAny<Exception>(() => demo.Start(0));
+			taken.Stop();
+			Assert.Equal(0, demo.Start(0));
+			Assert.Equal(0, demo.Stop(0));
 		}
 	}
 }

@@ -21,12 +21,12 @@ namespace ZenlaRio.DB
 
 
 		/// <summary>
-		/// The engine's result code is not passed to nxCheck here.
+		/// A nonzero result code from the engine throws with the engine's last error text.
 		/// </summary>
 		public Session GetSession(string aUserName, string aPassword, int aTimeOut)
 		{
 			InxSession iss=null;
-			_serverengine.GetSession(aUserName, aPassword, aTimeOut, out iss);
+			nxCheck(_serverengine.GetSession(aUserName, aPassword, aTimeOut, out iss), _serverengine as InxErrorInt);
 			return new Session(iss as InxSession);
 		}
 		

@@ -27,8 +27,8 @@ namespace ZenlaRio.InterOp.Extenders
 			{
 
 				o = aData.get_FieldValueByIndex(i);
-				// A null field value throws here, since ToString is called on it directly.
-				res = res.Insert(res.Length, aCursor.FieldName(i) + " = " + o.ToString() + "; " ) ;
+				// A null field value prints as an empty value.
+				res = res.Insert(res.Length, aCursor.FieldName(i) + " = " + System.Convert.ToString(o) + "; " ) ;
 			}
 			
 			return res;
