@@ -163,7 +163,8 @@ int CreateConnection(const uint16_t *connect_text, int64_t *cid)
         char *item = o;
         int quoted = 0;
         for (; *p && (quoted || *p != ','); p++)
-            if (*p == '"') quoted = !quoted;
+            if (*p == '"' && quoted && p[1] == '"') *o++ = *p++;
+            else if (*p == '"') quoted = !quoted;
             else *o++ = *p;
         *o = 0;
         if (!strncmp(item, "Server=", 7)) snprintf(c->host, sizeof c->host, "%s", item + 7);

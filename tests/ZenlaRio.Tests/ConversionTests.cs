@@ -21,8 +21,12 @@ namespace ZenlaRio.Tests
 			Assert.Equal("CHARACTER VARYING", NxTypeConverter.SQLType(NxDataTypes.nxtNullString));
 			Assert.Equal("BINARY LARGE OBJECT", NxTypeConverter.SQLType(NxDataTypes.nxtBlob));
 			Assert.Equal(NxDataTypes.nxtInt16, NxTypeConverter.NxDataTypeFromBDPString(NxTypeConverter.BDPTypeString(NxDataTypes.nxtInt8)));
+			Assert.Equal("String", NxTypeConverter.BDPTypeString(NxDataTypes.nxtNullStringFixed));
 			Assert.Equal(NxDataTypes.nxtGUID, NxTypeConverter.DbTypeToNxType(DbType.Guid));
+			Assert.Equal(NxDataTypes.nxtBlob, NxTypeConverter.DbTypeToNxType(DbType.Binary));
+			Assert.Equal(NxDataTypes.nxtCurrency, NxTypeConverter.DbTypeToNxType(DbType.Currency));
 			Assert.Equal(NxBdeDataTypes.ftBIGINT, NxTypeConverter.DbTypeToBDEType(DbType.Int64));
+			Assert.Equal(NxBdeDataTypes.ftBIGINT, NxTypeConverter.DbTypeToBDEType(DbType.UInt32));
 			Assert.Equal(typeof(decimal), NxTypeConverter.SystemTypeFromNxTypeString("nxtBCD"));
 			Assert.Throws<Exception>(() => NxTypeConverter.NxDataTypeFromBDPString("Word32"));
 			Assert.Throws<NotSupportedException>(() => NxTypeConverter.SQLType(NxDataTypes.nxtUnknown));
@@ -50,6 +54,7 @@ namespace ZenlaRio.Tests
 			Exception e = Assert.Throws<Exception>(() => NxTypeConverter.ConvertDotNetValue("x", DbType.Int32, inv, false));
 			Assert.IsType<FormatException>(e.InnerException);
 			Assert.Equal(DbType.Time, NxTypeConverter.ObjectDbType(TimeSpan.Zero));
+			Assert.EndsWith(" 04:05:06.007'", Encoding.Default.GetString(NxTypeConverter.ConvertDotNetValue(new TimeSpan(0, 4, 5, 6, 7), DbType.Time, inv, false).Value));
 			Assert.Throws<Exception>(() => NxTypeConverter.ObjectDbType(Guid.Empty));
 		}
 
@@ -59,6 +64,10 @@ namespace ZenlaRio.Tests
 			CultureInfo inv = CultureInfo.InvariantCulture;
 			Assert.Equal(DBNull.Value, NxTypeConverter.ConvertNXValue("(null)", DbType.Int32, inv));
 			Assert.Equal(42L, NxTypeConverter.ConvertNXValue("42", DbType.Int64, inv));
+			CultureInfo comma = (CultureInfo)inv.Clone();
+			comma.NumberFormat.NumberDecimalSeparator = ",";
+			Assert.Equal(1.5, NxTypeConverter.ConvertNXValue("1,5", DbType.Double, comma));
+			Assert.Equal(12.34m, NxTypeConverter.ConvertNXValue("12.34", DbType.Currency, inv));
 			Assert.Equal(new DateTime(2001, 2, 3), NxTypeConverter.ConvertNXValue("2001-02-03", DbType.Date, inv));
 			Assert.Equal("not a guid", NxTypeConverter.ConvertNXValue("not a guid", DbType.Guid, inv));
 			Assert.Throws<Exception>(() => NxTypeConverter.ConvertNXValue("x", DbType.Boolean, inv));
@@ -132,6 +141,20 @@ namespace ZenlaRio.Tests
 		}
 
 		[Fact]
+		public void DatasetWithoutProxyReadsUnnamedColumnsAndCloses()
+		{
+			// One nxtInt32 column, no records and no header names.
+			byte[] buf = new byte[8 + 9 * 4];
+			BitConverter.GetBytes(2).CopyTo(buf, 0);
+			BitConverter.GetBytes(1).CopyTo(buf, 20);
+			BitConverter.GetBytes((int)NxDataTypes.nxtInt32).CopyTo(buf, 24);
+			NxDataset ds = new NxDataset(1, "select 1", ref buf, buf.Length, true);
+			Assert.Equal("", ds.Columns[0].Name);
+			Assert.True(ds.IncludesBlobs);
+			ds.Close();
+		}
+
+		[Fact]
 		public void FindsTheSingleTableOfASelect()
 		{
 			Assert.Equal("orders", BaseTable("SELECT a, b FROM Orders WHERE a = 1"));
@@ -162,6 +185,19 @@ namespace ZenlaRio.Tests
 			Assert.Equal("3", l.Value("B"));
 			Assert.Equal("a=1,b=3,c,", l.CommaText);
 			Assert.Equal("", new nxStringlist(null, ",").CommaText);
+			nxStringlist lines = new nxStringlist("a=1\nb=2");
+			lines.SetValue("c", "3");
+			Assert.Equal("2", lines.Value("b"));
+			Assert.Equal("3", lines.Value("c"));
+		}
+
+		[Fact]
+		public void ExtendedBytesBecomeDoubles()
+		{
+			// -2.5 as an 80-bit extended value behind two other bytes: mantissa 0xA000000000000000,
+			// sign and exponent 0xC000.
+			byte[] b = { 7, 7, 0, 0, 0, 0, 0, 0, 0, 0xA0, 0x00, 0xC0 };
+			Assert.Equal(-2.5, TypeConversions.ExtendedAsBytesToDouble(ref b, 2));
 		}
 
 		[Fact]

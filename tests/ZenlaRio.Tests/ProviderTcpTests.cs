@@ -20,18 +20,40 @@ namespace ZenlaRio.Tests
 		[Fact]
 		public void OpensAndClosesAndReportsFailures()
 		{
+			// The server numbers its connections in order, so the next one opened is last + 1.
+			long last = fServer.Engine.CreateConnection("");
+			fServer.Engine.FreeConnection(last);
 			NxConnection c = fServer.Open("conn");
 			Assert.Equal(ConnectionState.Open, c.State);
 			Exception bad = Assert.Throws<Exception>(() => StandInFixture.Exec(c, "select * from missing_table"));
 			Assert.Contains("no such table", bad.Message);
 			c.Close();
 			Assert.Equal(ConnectionState.Closed, c.State);
+			Assert.StartsWith("Unknown connection", fServer.Engine.LastError(last + 1));
 			Assert.Throws<InvalidOperationException>(() => new NxCommand("select 1", c).ExecuteScalar());
 
 			NxConnection unreachable = new NxConnection("Port=" + StandInFixture.FreePort() + ";Database=conn");
 			Exception e = Assert.Throws<Exception>(() => unreachable.Open());
 			Assert.Contains("connect", e.Message);
 			Assert.Equal(ConnectionState.Closed, unreachable.State);
+
+			// A server that announces 100 bytes, sends 4 and hangs up.
+			System.Net.Sockets.TcpListener cut = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			cut.Start();
+			System.Threading.Tasks.Task.Run(() =>
+			{
+				using (System.Net.Sockets.Socket s = cut.AcceptSocket())
+				{
+					System.IO.BinaryReader request = new System.IO.BinaryReader(new System.Net.Sockets.NetworkStream(s));
+					request.ReadBytes(request.ReadInt32());
+					s.Send(new byte[] { 100, 0, 0, 0, 1, 2, 3, 4 });
+				}
+			});
+			NxConnection cutOff = new NxConnection("Port=" + ((System.Net.IPEndPoint)cut.LocalEndpoint).Port + ";Database=conn");
+			System.Threading.Tasks.Task<Exception> open = System.Threading.Tasks.Task.Run(() => Record.Exception(() => cutOff.Open()));
+			Assert.True(open.Wait(10000));
+			Assert.IsType<System.Net.Sockets.SocketException>(open.Result);
+			cut.Stop();
 		}
 
 		[Fact]
@@ -180,6 +202,8 @@ namespace ZenlaRio.Tests
 				t = c.BeginTransaction();
 				StandInFixture.Exec(c, "INSERT INTO x VALUES (2)");
 				t.Rollback();
+				using (DbTransaction open = c.BeginTransaction())
+					StandInFixture.Exec(c, "INSERT INTO x VALUES (4)");
 				Assert.Equal(1L, Convert.ToInt64(new NxCommand("select sum(id) from x", c).ExecuteScalar()));
 			}
 		}

@@ -496,9 +496,9 @@ namespace ZenlaRio.ADOProvider
                 // 512 KiB buffer; BufSize comes back as the length of the message.
                 int BufSize = 512 * 1024;
                 Byte[] buffer = new Byte[BufSize];
-                _GetLastError(aConnectionID, buffer, ref BufSize);
+                int Result = _GetLastError(aConnectionID, buffer, ref BufSize);
                 aValue = System.Text.Encoding.UTF8.GetString(buffer, 0, BufSize);
-                return 0;
+                return Result;
             }
             catch (System.Exception e)
             {
@@ -510,7 +510,9 @@ namespace ZenlaRio.ADOProvider
         public override long CreateStatement(long aConnectionID)
         {
             long asid = 0;
-            _CreateStatement(aConnectionID, out asid);
+            int Result = _CreateStatement(aConnectionID, out asid);
+            if (Result < 0)
+                return Result;
             return asid;
         }
 

@@ -413,8 +413,9 @@ namespace ZenlaRio.ADOProvider
 
 			 
 				// This prepends to the stored command text, so CommandText itself changes. The
-				// check above still matches afterwards.
-				m_sCmdText = "SET $SQL$NO_HASH_JOIN = 1; SET $SQL$NO_MERGE_JOIN = 1; " + m_sCmdText;
+				// check above still matches afterwards, so the prefix is added only once.
+				if (!m_sCmdText.StartsWith("SET $SQL$NO_HASH_JOIN = 1; SET $SQL$NO_MERGE_JOIN = 1; "))
+					m_sCmdText = "SET $SQL$NO_HASH_JOIN = 1; SET $SQL$NO_MERGE_JOIN = 1; " + m_sCmdText;
 
 				// This goes through the CommandTimeout setter. Only a value of exactly 300 is
 				// changed there.
@@ -449,9 +450,9 @@ namespace ZenlaRio.ADOProvider
 			// With no parameters, SetParameter is never called and the text is sent as given.
 			if (objParameters.Count == 0) 
 			{
-				// Callers decode these bytes with Encoding.Default, so the text round-trips
-				// through the system ANSI code page.
-				return Encoding.Default.GetBytes(strCommandText);                
+				// Callers decode these bytes with Encoding.UTF8, so every character of the text
+				// round-trips.
+				return Encoding.UTF8.GetBytes(strCommandText);                
 			}
 
 			
@@ -491,7 +492,7 @@ namespace ZenlaRio.ADOProvider
 
             }
 
-            return Encoding.Default.GetBytes(strCommandText);
+            return Encoding.UTF8.GetBytes(strCommandText);
 		}
  
 		private int InternalExecuteNonQuery(CommandBehavior behavior)
@@ -505,7 +506,7 @@ namespace ZenlaRio.ADOProvider
 
 				byte[] arrBytes = ProcessParams(nxStatementID,this.StatementText,m_parameters,m_objCultureInfo,behavior);
 
-				string strCommandText = System.Text.Encoding.Default.GetString(arrBytes, 0, arrBytes.Length);
+				string strCommandText = System.Text.Encoding.UTF8.GetString(arrBytes, 0, arrBytes.Length);
 
 				objDataSet=null;
                 m_connection.NxDatasetProxy.Execute(nxStatementID, 
@@ -552,7 +553,7 @@ namespace ZenlaRio.ADOProvider
 
 				byte[] arrBytes = ProcessParams(nxStatementID,this.StatementText,m_parameters,m_objCultureInfo,behavior);
 
-				string strCommandText = Encoding.Default.GetString(arrBytes, 0, arrBytes.Length);
+				string strCommandText = Encoding.UTF8.GetString(arrBytes, 0, arrBytes.Length);
 
 				nxReturnObj=null;
                 m_connection.NxDatasetProxy.Execute(nxStatementID, strCommandText, CommandTimeout, out nxReturnObj, m_FetchBlobs, fInitialBufferSize,ref m_parameters,m_connection,behavior);
@@ -588,7 +589,7 @@ namespace ZenlaRio.ADOProvider
 			{
 				byte[] arrBytes = ProcessParams(nxStatementID,this.StatementText,m_parameters,m_objCultureInfo,behavior);
 
-				string strCommandText = Encoding.Default.GetString(arrBytes, 0, arrBytes.Length);
+				string strCommandText = Encoding.UTF8.GetString(arrBytes, 0, arrBytes.Length);
 
 
 				m_connection.NxDatasetProxy.Execute(nxStatementID, strCommandText, CommandTimeout, out nxReturnObj, m_FetchBlobs, fInitialBufferSize,  ref m_parameters,m_connection,behavior);

@@ -171,6 +171,7 @@ namespace ZenlaRio.ADOProvider
 			nxStatementID = anxStatementID;
 			Cmd = aCommand;
 			fRecNo = 0;
+			fIncludesBlobs = aIncludeBlobData;
 			Init(ref aBuffer, aBufSize);
 		}
 
@@ -188,8 +189,10 @@ namespace ZenlaRio.ADOProvider
 
 		public void Close()
 		{
-			// Frees the statement on the server and marks this dataset closed with id -1.
-			fProxy.FreeStatement(nxStatementID);
+			// Frees the statement on the server, where a proxy holds it, and marks this dataset
+			// closed with id -1.
+			if (fProxy != null)
+				fProxy.FreeStatement(nxStatementID);
 			nxStatementID = -1;
 			fClosed = true;
 		}
@@ -423,7 +426,7 @@ namespace ZenlaRio.ADOProvider
 				// move header columns
 				for (int i = 0; i < columncount; i++) 
 				{
-					Columns.InternalColumn(i).Init(i, lColNames[i], lColTypes[i], lLen[i]);
+					Columns.InternalColumn(i).Init(i, lColNames == null ? "" : lColNames[i], lColTypes[i], lLen[i]);
 				}
 
 				// Work out logical record size
@@ -539,7 +542,8 @@ namespace ZenlaRio.ADOProvider
 				}
 			}
 
-			return true;
+			// False when a fetched block holds no record.
+			return fCurrentRecordPosition < fDataBlockSize;
 		}
 	}
 }

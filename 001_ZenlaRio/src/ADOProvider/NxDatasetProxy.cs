@@ -156,13 +156,12 @@ namespace ZenlaRio.ADOProvider
             {
                 if (this.DBAccess != null)
                 {
-                    // A failed close raises only while the layer still reports a connection. If it
-                    // throws, the id is not reset.
+                    // A failed close raises only while the layer still reports a connection. The id
+                    // is kept, so that nxFreeConnection can free the connection afterwards.
                     Int64 i = this.DBAccess.CloseConnection(fnxConnectionID);
                     if (DBAccess.HasConnection())
                         nxCheck(i);
                 }
-                nxConnectionID = -1;
             }
             return 0;
         }

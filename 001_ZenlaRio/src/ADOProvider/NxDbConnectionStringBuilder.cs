@@ -37,6 +37,14 @@ namespace ZenlaRio.ADOProvider
 		{ }
 
 		/// <summary>
+		/// A text value for inside a double-quoted pair: each double quote is doubled.
+		/// </summary>
+		private static string QuoteText(string aValue)
+		{
+			return (aValue ?? "").Replace("\"", "\"\"");
+		}
+
+		/// <summary>
 		/// Convert to comma separated text
 		/// </summary>
 		public string CommaText()
@@ -51,20 +59,20 @@ namespace ZenlaRio.ADOProvider
 				server = server.Remove(0,pos+1);
 
 			// Port and Native are written without quotes, and the other pairs are wrapped in
-			// double quotes. The values are inserted as they are, so a double quote or comma
-			// inside one is not escaped.
+			// double quotes, so a comma inside one stays in its pair. A double quote inside a
+			// text value is doubled.
 			ret = 
-				"\"Server=" + server + "\"," +
-				"\"Database=" + Database + "\"," +
+				"\"Server=" + QuoteText(server) + "\"," +
+				"\"Database=" + QuoteText(Database) + "\"," +
                 "Port=" + Port.ToString() + "," +
 				"Native=" + Native.ToString() + "," +
 				"\"Embedded=" + Embedded.ToString() + "\"," +
-				"\"Username=" + Username + "\"," +
-				"\"Password=" + Password + "\"," +
+				"\"Username=" + QuoteText(Username) + "\"," +
+				"\"Password=" + QuoteText(Password) + "\"," +
                 "\"Timeout=" + Timeout.ToString() + "\"," +
                 "\"BlockReadSize=" + BlockReadSize.ToString() + "\"," +
-                "\"NativeTransportType=" + NativeTransportType + "\"," +
-                "\"SecureTransportKey=" + SecureTransportKey + "\"";
+                "\"NativeTransportType=" + QuoteText(NativeTransportType) + "\"," +
+                "\"SecureTransportKey=" + QuoteText(SecureTransportKey) + "\"";
 			return ret;
 		}
 

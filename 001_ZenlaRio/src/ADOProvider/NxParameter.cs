@@ -214,7 +214,7 @@ namespace ZenlaRio.ADOProvider
 				case TypeCode.DBNull:
 					throw new Exception("Invalid data type " + tc.ToString());
 				case TypeCode.Char:
-					return DbType.Byte;
+					return DbType.StringFixedLength;
 				case TypeCode.SByte:
 					return DbType.SByte;
 				case TypeCode.UInt16:

@@ -40,8 +40,8 @@ namespace ZenlaRio.ADOProvider
                 if (fSocket.Connected)
                 {
                     fSocket.Shutdown(SocketShutdown.Both);
-                    fSocket.Close();
                 }
+                fSocket.Close();
                 fSocket = null;
             }
         }
@@ -137,6 +137,9 @@ namespace ZenlaRio.ADOProvider
                         }
                     }
                     if ((ALength == -1) && (rcv == 0)) remain = 0;
+                    // The server closed the connection before all announced bytes came.
+                    if ((ALength != -1) && (rcv == 0))
+                        throw new System.Net.Sockets.SocketException((int)SocketError.ConnectionReset);
                 }
             }
             catch (System.Exception exc)

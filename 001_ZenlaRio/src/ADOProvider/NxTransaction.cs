@@ -45,7 +45,7 @@ namespace ZenlaRio.ADOProvider
 			GC.SuppressFinalize(this);
 		}
 
-		private void Dispose(bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
 			{

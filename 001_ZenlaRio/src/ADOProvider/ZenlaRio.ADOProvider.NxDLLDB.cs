@@ -222,7 +222,7 @@ namespace ZenlaRio.ADOProvider
                 Int64 Result = _GetLastError(aConnectionID, NExLastException, ref BufSize);
                 aValue = Encoding.UTF8.GetString(NExLastException, 0, BufSize);
 
-                return 0;
+                return Result;
             }
             catch (Exception)
             {
@@ -236,9 +236,10 @@ namespace ZenlaRio.ADOProvider
         {
             Int64 _StatementID = 0;
 
-            // The connector's return code is discarded. The caller sees only the statement id
-            // written to the out parameter, or 0 if it was left unset.
-            _CreateStatement(aConnectionID, out _StatementID);
+            // A negative connector code is returned in place of the statement id.
+            Int64 Result = _CreateStatement(aConnectionID, out _StatementID);
+            if (Result < 0)
+                return Result;
 
             return _StatementID;
         }

@@ -186,6 +186,8 @@ namespace ZenlaRio.ADOProvider
 					Result = "Guid";
 					break;
 				case NxDataTypes.nxtWideString:
+				case NxDataTypes.nxtNullStringFixed:
+				case NxDataTypes.nxtWideStringFixed:
 					Result = "String";
 					break;
 				case NxDataTypes.nxtRecRev:
@@ -352,6 +354,7 @@ namespace ZenlaRio.ADOProvider
 					return NxDataTypes.nxtNullString ;
 				case DbType.Object			:
 				case DbType.VarNumeric  :
+				case DbType.Binary		:
 					return NxDataTypes.nxtBlob ;
 				case DbType.Decimal		:
 					return NxDataTypes.nxtBCD;
@@ -360,7 +363,7 @@ namespace ZenlaRio.ADOProvider
 				case DbType.Single		:
 					return NxDataTypes.nxtSingle ;
 				case DbType.Currency:
-					return NxDataTypes.nxtSingle;
+					return NxDataTypes.nxtCurrency;
 				case DbType.Byte			:
 					return NxDataTypes.nxtByte  ;
 				case DbType.Int16		:
@@ -404,6 +407,7 @@ namespace ZenlaRio.ADOProvider
 					return NxBdeDataTypes.ftString ;
 				case DbType.Object			:
 				case DbType.VarNumeric      :
+				case DbType.Binary			:
 					return NxBdeDataTypes.ftBlob ;
 				case DbType.Decimal	:
 					return NxBdeDataTypes.ftBCD;
@@ -426,7 +430,7 @@ namespace ZenlaRio.ADOProvider
 				case DbType.UInt16		:
 					return NxBdeDataTypes.ftInteger  ;
 				case DbType.UInt32		:
-					return NxBdeDataTypes.ftWord  ;
+					return NxBdeDataTypes.ftBIGINT  ;
 				case DbType.UInt64		:
 					return NxBdeDataTypes.ftBIGINT  ;
 				case DbType.Date			:
@@ -716,8 +720,8 @@ namespace ZenlaRio.ADOProvider
         
         /// <summary>
         /// Parses text coming from the database into a .NET value for the given DbType. The exact
-        /// text "(null)" stands for DBNull. Numbers and booleans are parsed with the current thread
-        /// culture, while dates use objCulture.
+        /// text "(null)" stands for DBNull. Decimal and floating-point numbers and dates are parsed
+        /// with objCulture; integers and booleans with the current thread culture.
         /// </summary>
         public static object ConvertNXValue(string strValue, DbType enmType, CultureInfo objCulture)
             {
@@ -736,13 +740,13 @@ namespace ZenlaRio.ADOProvider
                     case DbType.VarNumeric  :
                         return strValue;
                     case DbType.Decimal		:
-                        return Convert.ToDecimal(strValue);
+                        return Convert.ToDecimal(strValue, objCulture);
                     case DbType.Double		:
-                        return Convert.ToDouble(strValue);
+                        return Convert.ToDouble(strValue, objCulture);
                     case DbType.Single		:
-                        return Convert.ToSingle(strValue);
+                        return Convert.ToSingle(strValue, objCulture);
                     case DbType.Currency:
-                        return Convert.ToSingle(strValue);
+                        return Convert.ToDecimal(strValue, objCulture);
                     case DbType.Byte			:
                         return Convert.ToByte(strValue);
                     case DbType.Int16		:
@@ -877,7 +881,8 @@ namespace ZenlaRio.ADOProvider
                         ReturnValue.Length = ReturnValue.Value.Length;
                         break;
                     case DbType.Time			:
-                        System.DateTime TimeValue = Convert.ToDateTime(objValue, objNxCulture);
+                        // A TimeSpan counts from DateTime.MinValue.
+                        System.DateTime TimeValue = objValue is TimeSpan ? DateTime.MinValue + (TimeSpan)objValue : Convert.ToDateTime(objValue, objNxCulture);
                         // Time values are written as a full TIMESTAMP literal that includes the
                         // date part of the DateTime, not as a TIME literal.
                         ReturnValue.Value = Encoding.Default.GetBytes("TIMESTAMP " + StringEscape + TimeValue.Year.ToString() + '-' + TimeValue.Month.ToString("00") + '-' + TimeValue.Day.ToString("00") + " " + TimeValue.Hour.ToString("00") + ":" + TimeValue.Minute.ToString("00") + ":" + TimeValue.Second.ToString("00") + '.' + TimeValue.Millisecond.ToString("000") + StringEscape);

@@ -53,9 +53,10 @@ namespace ZenlaRio.Tools
         public static double ExtendedAsBytesToDouble(ref Byte[] Buffer, int Start)
         {
            Byte[] ba = new Byte[10];
-           Buffer.CopyTo(ba,Start);
-           Int64 lMan = (ba[0] | (ba[1] << 8) | (ba[2] << 16) | (ba[3] << 24)
-				| ba[4] | (ba[5] << 8) | (ba[6] << 16) | ((ba[7] & 0x7f) << 24)) >> 11;
+           Array.Copy(Buffer, Start, ba, 0, 10);
+           // Bytes 0-7 hold the 64-bit mantissa; its explicit leading bit 63 is dropped and the
+           // top 52 of the remaining bits become the double's fraction.
+           Int64 lMan = (BitConverter.ToInt64(ba, 0) & 0x7fffffffffffffff) >> 11;
            // Bytes 8-9 hold the sign in bit 15 and a 15-bit exponent biased by 16383, which is
            // rebiased to 1023 below.
            Int32 lExp = ba[8] | (ba[9] << 8);
@@ -64,7 +65,7 @@ namespace ZenlaRio.Tools
               return 0;
            int lSign = lExp >> 15;
            lExp = (lExp & 0x7fff) - 16383;
-           return BitConverter.Int64BitsToDouble(((lSign << 31) | ((lExp + 1023) << 20) | lMan));
+           return BitConverter.Int64BitsToDouble((((Int64)lSign << 63) | ((Int64)(lExp + 1023) << 52) | lMan));
         }
     }
 }

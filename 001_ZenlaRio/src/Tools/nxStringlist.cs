@@ -104,8 +104,9 @@ namespace ZenlaRio.Tools
 					}
 				}
 			}
-			// With no matching name, the list is rebuilt with name=value appended.
-			Text = CommaText + CommaSeparator + aName + "=" + aValue;
+			// With no matching name, name=value is appended to the list.
+			Array.Resize(ref fList, fList.Length + 1);
+			fList[fList.Length - 1] = aName + "=" + aValue;
 		}
 		public string Value(string aName)
 		{

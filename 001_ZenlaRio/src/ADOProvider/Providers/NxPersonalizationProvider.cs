@@ -158,7 +158,8 @@ namespace ZenlaRio.ADOProvider.Providers
 
         /// <summary>
         /// Deletes only the row matching this exact user, path and application. Other users' rows
-        /// and shared rows are left alone.
+        /// and shared rows are left alone; a null user name deletes the shared row, whose username
+        /// is NULL.
         /// </summary>
         protected override void ResetPersonalizationBlob(WebPartManager webPartManager, string path, string userName)
         {
@@ -166,7 +167,7 @@ namespace ZenlaRio.ADOProvider.Providers
 
             try
             {
-                string sql = "DELETE FROM personalization WHERE username = :username AND path = :path AND applicationname = :applicationname;";
+                string sql = "DELETE FROM personalization WHERE COALESCE(username, '') = :username AND path = :path AND applicationname = :applicationname;";
                 cnn.Open();
                 NxCommand cmdDeletePersonalization = new NxCommand(sql, cnn);
                 cmdDeletePersonalization.Parameters.Add(":username", userName ?? string.Empty);
@@ -195,7 +196,9 @@ namespace ZenlaRio.ADOProvider.Providers
             try
             {
                 cnn.Open(); 
-                NxCommand cmdCount = new NxCommand("SELECT COUNT(username) FROM personalization WHERE username = :username AND path = :path and applicationname = :applicationname;", cnn);
+                // A shared row has a NULL username, which COALESCE compares as the empty string
+                // bound for a null user name.
+                NxCommand cmdCount = new NxCommand("SELECT COUNT(*) FROM personalization WHERE COALESCE(username, '') = :username AND path = :path and applicationname = :applicationname;", cnn);
                 cmdCount.Parameters.Add(":username", userName ?? string.Empty);
                 cmdCount.Parameters.Add(":path", path ?? string.Empty);
                 cmdCount.Parameters.Add(":applicationname", m_ApplicationName ?? string.Empty);
@@ -205,13 +208,13 @@ namespace ZenlaRio.ADOProvider.Providers
                 if (Int32.Parse(cmdCount.ExecuteScalar().ToString()) > 0)
                 {
                     cmdCount = new NxCommand(@"UPDATE personalization SET personalizationblob = :personalizationblob
-                    WHERE username = :username AND 
+                    WHERE COALESCE(username, '') = :username AND 
                     applicationname = :applicationname AND 
                     path = :path;", cnn);
                     cmdCount.Parameters.Add(":personalizationblob", dataBlob);
-                    // Unlike the count query, these values are bound without the empty-string
-                    // fallback, so a null user name is written as NULL.
-                    cmdCount.Parameters.Add(":username", userName);
+                    // The user name is matched as in the count query. The other values are bound
+                    // without the empty-string fallback.
+                    cmdCount.Parameters.Add(":username", userName ?? string.Empty);
                     cmdCount.Parameters.Add(":applicationname", m_ApplicationName);
                     cmdCount.Parameters.Add(":path", path);
                 }
