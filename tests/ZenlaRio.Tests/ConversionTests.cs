@@ -45,6 +45,7 @@ namespace ZenlaRio.Tests
 			Assert.Equal("TIMESTAMP '2001-02-03 04:05:06.007'", Encoding.Default.GetString(NxTypeConverter.ConvertDotNetValue(new DateTime(2001, 2, 3, 4, 5, 6, 7), DbType.DateTime, inv, false).Value));
 			Assert.Equal("DATE '2001-02-03'", Encoding.Default.GetString(NxTypeConverter.ConvertDotNetValue(new DateTime(2001, 2, 3), DbType.Date, inv, false).Value));
 			Assert.Equal("0.10000000000000001", Encoding.Default.GetString(NxTypeConverter.ConvertDotNetValue(0.1, DbType.Double, inv, false).Value));
+			Assert.Equal("12.34", Encoding.Default.GetString(NxTypeConverter.ConvertDotNetValue(12.34m, DbType.Currency, inv, false).Value));
 			ConversionResult wide = NxTypeConverter.ConvertDotNetValue("ab", inv, false);
 			Assert.Equal(4, wide.Length);
 			Assert.Equal("ab", Encoding.Unicode.GetString(wide.Value));

@@ -832,16 +832,16 @@ namespace ZenlaRio.ADOProvider
                         BLOBResult.Length = BLOBResult.Value.Length;
                         return BLOBResult;
                     case DbType.Decimal	:
+                    case DbType.Currency	:
                         ReturnValue.Value = Encoding.Default.GetBytes(Convert.ToDecimal(objValue).ToString(objNxCulture));
                         ReturnValue.Length = ReturnValue.Value.Length;
                         break;
                     case DbType.Double		:
                     case DbType.Single	:
-                    case DbType.Currency	:
                         double TempDouble = Convert.ToDouble(objValue);
                         // "G17" gives enough digits for a double to round-trip, so 0.1 is written
-                        // as 0.10000000000000001. Single and Currency are widened to double first
-                        // and get the same treatment.
+                        // as 0.10000000000000001. Single is widened to double first and gets the
+                        // same treatment.
                         string strValue = TempDouble.ToString("G17", objNxCulture);
                         ReturnValue.Value = Encoding.Default.GetBytes(strValue);
                         ReturnValue.Length = ReturnValue.Value.Length;
