@@ -382,7 +382,7 @@ namespace ZenlaRio.ADOProvider
             // Loaded explicitly so a failure can report the current directory and environment. The
             // handle is released in the finalizer.
             pDll = NativeMethods.LoadLibrary("AdoServerConnectorV4.dll");
-            if (pDll == (IntPtr)0)
+            if (pDll == IntPtr.Zero)
             {
                 IDictionary environmentVariables = Environment.GetEnvironmentVariables();
 

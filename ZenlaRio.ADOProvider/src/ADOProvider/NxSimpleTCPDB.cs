@@ -427,7 +427,7 @@ namespace ZenlaRio.ADOProvider
             CheckValidStatement(aStatementID);
             string cmd = string.Format("SID={0}&ParamName={1}&Type={2}&Data={3}",
                 aStatementID, ASCIIEncoding.ASCII.GetString(aParameterName, 0, aParameterName.Length),
-                (int)(aParameterType), StringTools.toHex(aData));
+                aParameterType, StringTools.toHex(aData));
             if (IsNull)
             {
                 cmd += "&IsNull=1";

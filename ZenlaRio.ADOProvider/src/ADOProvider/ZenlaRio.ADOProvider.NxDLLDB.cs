@@ -93,7 +93,7 @@ namespace ZenlaRio.ADOProvider
 
             // A failed load is reported with the current directory and every environment variable,
             // so the search path that was in effect can be read from the exception text.
-            if ((System.IntPtr)pDll == IntPtr.Zero)
+            if (pDll == IntPtr.Zero)
             {
                 System.Collections.IDictionary environmentVariables = Environment.GetEnvironmentVariables();
                 string s = string.Format("CurrentDir = {0}\n", System.IO.Directory.GetCurrentDirectory());

@@ -868,7 +868,6 @@ namespace ZenlaRio.ADOProvider
                         break;
                     case DbType.Date			:
                         System.DateTime DateValue = Convert.ToDateTime(objValue, objNxCulture);
-                        DateValue.Month.ToString("00");
                         ReturnValue.Value = Encoding.Default.GetBytes("DATE " + StringEscape + DateValue.Year.ToString() + '-' + DateValue.Month.ToString("00") + '-' + DateValue.Day.ToString("00") + StringEscape);
                         ReturnValue.Length = ReturnValue.Value.Length;
                         break;

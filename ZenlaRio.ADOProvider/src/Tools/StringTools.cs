@@ -20,7 +20,7 @@ namespace ZenlaRio.Tools
 
             for (int i = 0; i < b.Length; i++)
             {
-                c = (int)(b[i] & 0xFF);
+                c = b[i] & 0xFF;
                 char ch1 = alpha[c / 16];
                 char ch2 = alpha[c % 16];
                 sb.Append(ch1);

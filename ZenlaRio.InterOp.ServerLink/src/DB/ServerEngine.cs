@@ -27,7 +27,7 @@ namespace ZenlaRio.DB
 		{
 			InxSession iss=null;
 			nxCheck(_serverengine.GetSession(aUserName, aPassword, aTimeOut, out iss), _serverengine as InxErrorInt);
-			return new Session(iss as InxSession);
+			return new Session(iss);
 		}
 		
 		public InxServerEngine iServerEngine
