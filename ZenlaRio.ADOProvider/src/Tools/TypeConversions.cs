@@ -17,14 +17,14 @@ namespace ZenlaRio.Tools
         /// <summary>
         /// 24 h * 3600 s * 10,000,000 ticks of 100 ns = 864,000,000,000 ticks per day.
         /// </summary>
-        internal static long TicksPerDay = 864000000000;
+        internal static long TicksPerDay = TimeSpan.TicksPerDay;
 
         public static DateTime DelphiDateTimeToDateTime(double datetime)
         {
            // The input is scaled by 10000 ticks, so it is counted in milliseconds, and one day is
            // taken off. Example: 86,400,000 gives 864e9 ticks minus one day, which is
            // DateTime.MinValue. Convert.ToInt64 rounds to the nearest whole number.
-           return new DateTime(Convert.ToInt64(datetime) * 10000 - TicksPerDay);
+           return new DateTime(Convert.ToInt64(datetime) * TimeSpan.TicksPerMillisecond - TicksPerDay);
         }
 
         public static DateTime DelphiDateToDateTime(int idate)
@@ -40,7 +40,7 @@ namespace ZenlaRio.Tools
             long Ticks;
 				// Counted in milliseconds at 10000 ticks each. Example: 3,600,000 gives 01:00 on
 				// DateTime.MinValue.
-				Ticks = Convert.ToInt64(itime)*10000;
+				Ticks = Convert.ToInt64(itime)*TimeSpan.TicksPerMillisecond;
            return new DateTime(Ticks);
         }
         
