@@ -12,7 +12,7 @@ using ZenlaRio.Tools;
 namespace ZenlaRio.ADOProvider
 {
 	/// <summary>
-	/// Provides a simple way to create and manage the contents of connection strings used by <see cref="NxDbConnection"/>.
+	/// Provides a simple way to create and manage the contents of connection strings used by <see cref="NxConnection"/>.
 	/// </summary>
 	[TypeConverter(typeof(NxDbConnectionStringBuilder.NxDbConnectionStringBuilderConverter))]
 	public sealed class NxDbConnectionStringBuilder : DbConnectionStringBuilder
