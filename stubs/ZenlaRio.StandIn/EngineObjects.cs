@@ -1,5 +1,5 @@
 // Part of the stand-in for the ZenlaRio server: the engine objects that it hands to server-link
-// plug-ins (003's InxServerEngine, InxSession, InxDatabase, InxCursor, InxFields and the record
+// plug-ins (the server link's InxServerEngine, InxSession, InxDatabase, InxCursor, InxFields and the record
 // events), over the same SQLite databases as the TCP front end. Only the members that the
 // server link's wrappers, helpers and extender events use do real work; a cursor is read-only.
 using System;
